@@ -42,11 +42,7 @@ public class EmailServiceTests
         await CreateService(Settings(server.Port)).SendAsync(Message());
 
         // The default section points at a closed port, so only the named section can reach the server.
-        var settings = Settings(server.Port, "Mail");
-        foreach (var (key, value) in Settings(1))
-        {
-            settings[key] = value;
-        }
+        var settings = new Dictionary<string, string?>(Settings(server.Port, "Mail").Concat(Settings(1)));
         await CreateService(settings, "Mail").SendAsync(Message());
 
         Assert.Equal(2, server.Received.Count);

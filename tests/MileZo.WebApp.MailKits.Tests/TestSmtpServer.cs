@@ -17,6 +17,7 @@ namespace MileZo.WebApp.MailKits.Tests;
 public sealed class TestSmtpServer : MessageStore, IUserAuthenticator, IAsyncDisposable
 {
     private readonly CancellationTokenSource _stop = new();
+    private int _sessions;
 
     public TestSmtpServer(X509Certificate? certificate = null)
     {
@@ -44,8 +45,6 @@ public sealed class TestSmtpServer : MessageStore, IUserAuthenticator, IAsyncDis
         // The listener is started before StartAsync first yields, so the port is open on return.
         _ = server.StartAsync(this._stop.Token);
     }
-
-    private int _sessions;
 
     public int Port { get; }
 
